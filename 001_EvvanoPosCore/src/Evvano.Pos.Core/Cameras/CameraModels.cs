@@ -1,0 +1,3 @@
+namespace Evvano.Pos.Cameras;
+
+public enum CameraBrand { Hikvision, Dahua, Uniview, Other }

@@ -1,0 +1,3 @@
+namespace Evvano.Pos.Offline;
+
+public enum SaleSync { Pending, Synced, Rejected }

@@ -1,0 +1,10 @@
+namespace Evvano.Pos.Printing;
+
+using System.Net.Sockets;
+
+/// <summary>Sends raw bytes to a printer. Driver receives ESC/POS (or the
+/// HTML→raster→ESC/POS image path) already encoded.</summary>
+public interface IPrinterTransport
+{
+    Task Send(byte[] data, CancellationToken ct = default);
+}

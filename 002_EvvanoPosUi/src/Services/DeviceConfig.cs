@@ -1,0 +1,7 @@
+namespace Evvano.Pos.Ui.Services;
+
+/// <summary>إعدادات الجهاز.</summary>
+public class DeviceConfig
+{
+    public string? Slug { get; set; }
+}

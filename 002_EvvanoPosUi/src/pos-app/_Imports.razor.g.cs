@@ -1,0 +1,9 @@
+namespace Evvano.Pos.Ui
+{
+    public class _Imports
+    {
+        protected void Execute()
+        {
+        }
+    }
+}
