@@ -1,6 +1,5 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using Evvano.Pos.Core;
 using Microsoft.Data.Sqlite;
 
 namespace Evvano.Pos.Api;

@@ -2,8 +2,9 @@ using System.Text.Json;
 
 namespace Evvano.Pos.Ui.Services;
 
-/// <summary>ملف JSON لكل إعداد — قابل للمراجعة وبدون اعتماد على مخزن المتصفح.</summary>
-public class JsonSettingsStore : ISettingsStore
+/// <summary>ملف JSON لكل إعداد — قابل للمراجعة وبدون اعتماد على مخزن المتصفح.
+/// والأسرار (رمز الجهاز، الكاميرات) ملف لكل سر في نفس المجلد.</summary>
+public class JsonSettingsStore : ISettingsStore, ISecretStore
 {
     private readonly string _dir;
     public JsonSettingsStore(string dir)
@@ -31,6 +32,14 @@ public class JsonSettingsStore : ISettingsStore
         File.WriteAllText(tmp, JsonSerializer.Serialize(value, Opts));
         File.Move(tmp, PathOf(name), overwrite: true);
     }
+
+    private string SecretOf(string key) => Path.Combine(_dir, key + ".secret");
+
+    public string? Get(string key) => File.Exists(SecretOf(key)) ? File.ReadAllText(SecretOf(key)) : null;
+
+    public void Set(string key, string value) => File.WriteAllText(SecretOf(key), value);
+
+    public void Delete(string key) => File.Delete(SecretOf(key));
 
     private static readonly JsonSerializerOptions Opts = new(JsonSerializerDefaults.Web) { WriteIndented = true };
 }

@@ -8,3 +8,13 @@ public interface IPrinterTransport
 {
     Task Send(byte[] data, CancellationToken ct = default);
 }
+
+/// <summary>طابعات النظام المثبتة على الجهاز.</summary>
+public interface IPrinterCatalog
+{
+    IReadOnlyList<string> Installed();
+    IPrinterTransport Open(string name);
+}
+
+/// <summary>خطأ طباعة برسالة للكاشير.</summary>
+public class PrinterException(string message, Exception? inner = null) : Exception(message, inner);

@@ -12,6 +12,7 @@ namespace Evvano.Pos.Ui.Components;
 /// preorders) until the cook taps it done; the last few done tickets can be recalled. The clock
 /// shows Saudi wall time like the receipts. A ticket is flagged at 8 minutes and again at 15 so a
 /// forgotten order is visible from across the kitchen.</summary>
+[Route("/kitchen")]
 public class KitchenScreen : PosComponent
 {
     [Inject] private IJSRuntime JS { get; set; } = null!;

@@ -158,7 +158,7 @@ public class PosSession : IDisposable
             Notify();
             return true;
         }
-        catch (PosApiException ex) when (ex.Kind == PosApiErrorKind.DeviceRevoked)
+        catch (PosApiException ex) when (ex.Kind == PosApiErrorKind.DeviceUnpaired)
         {
             ForgetDevice();
             Say(ex.Message, NoticeKind.Error);
@@ -166,7 +166,7 @@ public class PosSession : IDisposable
         }
         catch (PosApiException ex)
         {
-            if (ex.Kind is PosApiErrorKind.Offline or PosApiErrorKind.UnexpectedResponse) SetOnline(false);
+            if (ex.Kind is PosApiErrorKind.Offline or PosApiErrorKind.Server) SetOnline(false);
             if (!quiet) Say(Online ? ex.Message : "ما فيه اتصال. نكمل على النسخة المحفوظة", NoticeKind.Warn);
             return false;
         }
@@ -292,14 +292,14 @@ public class PosSession : IDisposable
             _pinFails.Remove(userId);
             SignedIn(res.User with { Perms = res.User.Perms ?? st.Perms });
         }
-        catch (PosApiException ex) when (ex.Kind is PosApiErrorKind.Offline or PosApiErrorKind.UnexpectedResponse)
+        catch (PosApiException ex) when (ex.Kind is PosApiErrorKind.Offline or PosApiErrorKind.Server)
         {
             SetOnline(false);
             err = cached is null
                 ? "أول دخول لك على هذا الجهاز يحتاج إنترنت. بعدها تقدر تدخل بدون نت"
                 : "رمزك تغيّر من لوحة التحكم، وأول دخول بعده يحتاج إنترنت";
         }
-        catch (PosApiException ex) when (ex.Kind == PosApiErrorKind.DeviceRevoked)
+        catch (PosApiException ex) when (ex.Kind == PosApiErrorKind.DeviceUnpaired)
         {
             ForgetDevice();
             err = ex.Message;
@@ -438,7 +438,7 @@ public class PosSession : IDisposable
     /// Print the receipt, or only open the drawer. With no printer chosen,
     /// show a preview instead.
     /// </summary>
-    public async Task<bool> PrintReceipt(Receipt r, bool reprint, bool paperToo = true)
+    public async Task<bool> PrintReceipt(Receipt r, bool reprint = true, bool paperToo = true)
     {
         if (!Print.Configured)
         {
@@ -504,7 +504,7 @@ public class PosSession : IDisposable
                 return (null, $"{sm.Name} ما عنده صلاحية الموافقة");
             return (sm, null);
         }
-        catch (PosApiException ex) when (ex.Kind is PosApiErrorKind.Offline or PosApiErrorKind.UnexpectedResponse)
+        catch (PosApiException ex) when (ex.Kind is PosApiErrorKind.Offline or PosApiErrorKind.Server)
         {
             SetOnline(false);
             return (null, "موافقة هذا المشرف أول مرة تحتاج إنترنت. أو خله يدخل مرة على الجهاز بالنت");
@@ -541,14 +541,14 @@ public class PosSession : IDisposable
             Cart.SetMember(c with { Phone = c.Phone ?? ph, Name = c.Name ?? Clean(name) });
             return null;
         }
-        catch (PosApiException ex) when (ex.Kind is PosApiErrorKind.Offline or PosApiErrorKind.UnexpectedResponse)
+        catch (PosApiException ex) when (ex.Kind is PosApiErrorKind.Offline or PosApiErrorKind.Server)
         {
             SetOnline(false);
             Cart.SetMember(new LoyaltyCustomer(true, false, Clean(name), ph, null) { Unit = null });
             Say("بدون نت: ربطنا الجوال وتنحسب نقاطه لما ترتفع البيعة. الاستبدال يحتاج نت", NoticeKind.Warn);
             return null;
         }
-        catch (PosApiException ex) when (ex.Kind == PosApiErrorKind.Unauthorized)
+        catch (PosApiException ex) when (ex.Kind == PosApiErrorKind.StaffSignedOut)
         {
             return "الاستعلام يحتاج دخولك بالنت: اقفل وادخل برمزك مرة ثانية";
         }
@@ -575,12 +575,12 @@ public class PosSession : IDisposable
             SetOnline(true);
             return Cart.SetReward(q.RewardId ?? rewardId, rewardId is null && redeem, q.Discount, q.Note);
         }
-        catch (PosApiException ex) when (ex.Kind is PosApiErrorKind.Offline or PosApiErrorKind.UnexpectedResponse)
+        catch (PosApiException ex) when (ex.Kind is PosApiErrorKind.Offline or PosApiErrorKind.Server)
         {
             SetOnline(false);
             return "الاستبدال يحتاج نت. البيعة تقدر تكمل بدون المكافأة";
         }
-        catch (PosApiException ex) when (ex.Kind == PosApiErrorKind.Unauthorized)
+        catch (PosApiException ex) when (ex.Kind == PosApiErrorKind.StaffSignedOut)
         {
             return "الاستبدال يحتاج دخولك بالنت: اقفل وادخل برمزك مرة ثانية";
         }
@@ -721,7 +721,7 @@ public class PosSession : IDisposable
             }
             Notify();
         }
-        catch (PosApiException ex) when (ex.Kind == PosApiErrorKind.DeviceRevoked)
+        catch (PosApiException ex) when (ex.Kind == PosApiErrorKind.DeviceUnpaired)
         {
             ForgetDevice();
             Say(ex.Message, NoticeKind.Error);
@@ -828,12 +828,12 @@ public class PosSession : IDisposable
             if (rose) Alert?.Invoke();
             if (changed || rose) Notify();
         }
-        catch (PosApiException ex) when (ex.Kind == PosApiErrorKind.DeviceRevoked)
+        catch (PosApiException ex) when (ex.Kind == PosApiErrorKind.DeviceUnpaired)
         {
             ForgetDevice();
             Say(ex.Message, NoticeKind.Error);
         }
-        catch (PosApiException ex) when (ex.Kind is PosApiErrorKind.Offline or PosApiErrorKind.UnexpectedResponse)
+        catch (PosApiException ex) when (ex.Kind is PosApiErrorKind.Offline or PosApiErrorKind.Server)
         {
             SetOnline(false);
         }
@@ -873,7 +873,7 @@ public class PosSession : IDisposable
         }
         catch (PosApiException ex)
         {
-            if (ex.Kind is PosApiErrorKind.Offline or PosApiErrorKind.UnexpectedResponse) SetOnline(false);
+            if (ex.Kind is PosApiErrorKind.Offline or PosApiErrorKind.Server) SetOnline(false);
             Say(ex.Kind == PosApiErrorKind.Offline ? "قبول الطلبات يحتاج إنترنت" : ex.Message, NoticeKind.Warn);
             return false;
         }
@@ -886,7 +886,7 @@ public class PosSession : IDisposable
     /// syncs with the rest, and is marked picked up. Everything after this is
     /// the normal checkout path, so offline sales and totals behave the same.
     /// </summary>
-    public async Task<Receipt?> PickupOrder(LiveOrder o, string method, decimal? cashGiven, decimal? cashPart = null)
+    public async Task<Receipt?> PickupOrder(LiveOrder o, string method, decimal? cashGiven = null, decimal? cashPart = null)
     {
         if (Device is null || User is null) return null;
         if (o.Paid) { await OrderOp(o, "picked"); return null; }
@@ -937,7 +937,7 @@ public class PosSession : IDisposable
         }
         catch (PosApiException ex)
         {
-            if (ex.Kind is PosApiErrorKind.Offline or PosApiErrorKind.UnexpectedResponse) SetOnline(false);
+            if (ex.Kind is PosApiErrorKind.Offline or PosApiErrorKind.Server) SetOnline(false);
             Say(ex.Kind == PosApiErrorKind.Offline ? "الحجوزات تحتاج إنترنت" : ex.Message, NoticeKind.Warn);
             return false;
         }

@@ -7,7 +7,7 @@ using Evvano.Pos.Cameras;
 namespace Evvano.Pos.Ui.Services;
 
 /// <summary>مكان go2rtc والمنفذ اللي تخدم عليه الكاميرات محلياً.</summary>
-public record CameraHostOptions(string Go2RtcPath, int ApiPort = 11984);
+public record CameraHostOptions(string? Go2RtcPath = null, int ApiPort = 11984);
 
 /// <summary>يشغّل go2rtc ويوصل الكاميرات (RTSP) طبقة الـ WebRTC اللي يشوفها المتصفح، ويبعث اللقطات والمقاطع للسيرفر.</summary>
 public sealed class CameraAgent : IDisposable
@@ -205,7 +205,7 @@ public sealed class CameraAgent : IDisposable
                     offers = work.Offers ?? [];
                     snaps = work.Snaps ?? [];
                 }
-                catch (PosApiException ex) when (ex.Kind == PosApiErrorKind.Route)
+                catch (PosApiException ex) when (ex.Kind == PosApiErrorKind.Rejected)
                 {
                     _legacyWork = true;                  // سيرفر قديم: طلبات المشاهدة لحالها
                     offers = await api.CameraOffers();
@@ -214,7 +214,7 @@ public sealed class CameraAgent : IDisposable
             else
                 offers = await api.CameraOffers();
         }
-        catch (PosApiException ex) when (ex.Kind is PosApiErrorKind.Network or PosApiErrorKind.Auth)
+        catch (PosApiException ex) when (ex.Kind is PosApiErrorKind.Offline or PosApiErrorKind.DeviceUnpaired)
         {
             return IdleEvery;
         }
@@ -282,7 +282,7 @@ public sealed class CameraAgent : IDisposable
             }
             for (var i = 0; i < 3; i++)
                 try { await api.UploadClip(c.Id, video, snap, video is null && snap is null ? err : null, fromRecording); Clips++; break; }
-                catch (PosApiException ex) when (ex.Kind is PosApiErrorKind.Network or PosApiErrorKind.Auth)
+                catch (PosApiException ex) when (ex.Kind is PosApiErrorKind.Offline or PosApiErrorKind.DeviceUnpaired)
                 { await Task.Delay(TimeSpan.FromSeconds(10 * (i + 1)), _life.Token); }
                 catch (PosApiException) { break; }
         }

@@ -5,6 +5,7 @@ using Microsoft.AspNetCore.Components.Rendering;
 
 namespace Evvano.Pos.Ui.Components;
 
+[Route("/display")]
 public class CustomerDisplay : PosComponent, IDisposable
 {
     private System.Threading.Timer? _timer;

@@ -1,5 +1,4 @@
 using System.Globalization;
-using Evvano.Pos.Core;
 using Evvano.Pos.Offline;
 using Evvano.Pos.Ui.Services;
 using Microsoft.AspNetCore.Components;
@@ -258,4 +257,9 @@ public class ShiftPanel : PosComponent
         b.CloseElement();
         b.CloseElement();
     }
+}
+
+/// <summary>SKELETON</summary>
+public class OpenShiftDialog : PosComponent
+{
 }

@@ -178,7 +178,7 @@ public class LocalStore
         ("$r", s.ClientRef), ("$i", s.InvoiceNo), ("$sh", s.ShiftRef), ("$c", s.CashierId), ("$at", D(s.SoldAt)),
         ("$t", M(s.Total)), ("$m", s.Method), ("$p", J(s.Payload)), ("$rc", J(s.Receipt)));
 
-    public void MarkSale(string clientRef, SaleSync status, int? serverId, string? serverCode, string? error) => Exec("""
+    public void MarkSale(string clientRef, SaleSync status, int? serverId = null, string? serverCode = null, string? error = null) => Exec("""
         UPDATE sales SET status=$s, server_id=$id, server_code=$code, error=$e, attempts=attempts+1 WHERE client_ref=$r
         """, ("$s", (int)status), ("$id", serverId), ("$code", serverCode), ("$e", error), ("$r", clientRef));
 
