@@ -259,7 +259,60 @@ public class ShiftPanel : PosComponent
     }
 }
 
-/// <summary>SKELETON</summary>
+/// <summary>فتح الوردية بمبلغ البداية في الدرج — تظهر ما دام ما فيه وردية مفتوحة.</summary>
 public class OpenShiftDialog : PosComponent
 {
+    private string _cash = "";
+
+    private decimal? Cash => _cash.Length == 0 ? 0 :
+        decimal.TryParse(_cash, NumberStyles.Number, CultureInfo.InvariantCulture, out var d) && d >= 0 ? d : null;
+
+    private void Open()
+    {
+        if (Cash is { } c) S.OpenShift(c);
+    }
+
+    protected override void BuildRenderTree(RenderTreeBuilder b)
+    {
+        b.OpenElement(0, "div");
+        b.AddAttribute(1, "class", "overlay");
+        b.OpenElement(2, "div");
+        b.AddAttribute(3, "class", "dialog narrow-dialog");
+
+        b.AddMarkupContent(4, "<div class=\"dialog-head\"><h2>فتح الوردية</h2></div>");
+
+        b.OpenElement(5, "div");
+        b.AddAttribute(6, "class", "dialog-body");
+        b.AddMarkupContent(7, "<p class=\"muted\">عدّ النقد اللي في الدرج الحين واكتبه. هذا مبلغ البداية اللي ينحسب عليه المتوقع عند الإقفال.</p>");
+        b.OpenElement(8, "label");
+        b.AddAttribute(9, "class", "field");
+        b.AddMarkupContent(10, "<span>مبلغ البداية</span>");
+        b.OpenElement(11, "input");
+        b.AddAttribute(12, "class", "input lg ltr");
+        b.AddAttribute(13, "inputmode", "decimal");
+        b.AddAttribute(14, "placeholder", "0.00");
+        b.AddAttribute(15, "value", BindConverter.FormatValue(_cash));
+        b.AddAttribute(16, "oninput", EventCallback.Factory.CreateBinder(this, (string v) => _cash = v ?? "", _cash));
+        b.SetUpdatesAttributeName("value");
+        b.CloseElement();
+        b.CloseElement();
+        b.OpenComponent<NumPad>(17);
+        b.AddComponentParameter(18, "Value", _cash);
+        b.AddComponentParameter(19, "ValueChanged", EventCallback.Factory.Create<string>(this, (string v) => _cash = v));
+        b.CloseComponent();
+        b.CloseElement();
+
+        b.OpenElement(20, "div");
+        b.AddAttribute(21, "class", "dialog-foot");
+        b.OpenElement(22, "button");
+        b.AddAttribute(23, "class", "btn primary lg block");
+        b.AddAttribute(24, "disabled", Cash is null);
+        b.AddAttribute(25, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, Open));
+        b.AddContent(26, "افتح الوردية");
+        b.CloseElement();
+        b.CloseElement();
+
+        b.CloseElement();
+        b.CloseElement();
+    }
 }
