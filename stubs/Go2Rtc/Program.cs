@@ -1,1 +1,2 @@
-var app = WebApplication.Create(args); app.Run();
+// A stand-in for go2rtc: start as `go2rtc -c config.yaml`; see Go2RtcStub.
+Go2Rtc.Stub.Go2RtcStub.Build(args).Run();
