@@ -55,10 +55,10 @@ public static class BidiText
         if (sb.Length == 0) return;
         var s = sb.ToString();
         sb.Clear();
-        // الفراغ اللي قبل الخط العربي (البند: اسم وسعر) يتبع العربي — ما يرمي السعر للطرف
+        // الفراغ والرمز اللي قبل الخط العربي (البند: اسم وسعر، "نقدي ×3 + مقسّم") يتبع العربي — ما يرمي السعر للطرف
         if (!rtl)
         {
-            var t = s.TrimEnd();
+            var t = s.TrimEnd().TrimEnd('-', '+', '×', '/', ':', ',').TrimEnd();
             if (t.Length < s.Length && t.Length > 0) { runs.Add(new Run(t, false)); runs.Add(new Run(s[t.Length..], true)); return; }
         }
         runs.Add(new Run(s, rtl));

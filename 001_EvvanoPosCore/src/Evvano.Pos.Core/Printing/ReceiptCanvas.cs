@@ -188,17 +188,6 @@ public sealed class ReceiptCanvas(int dots) : IDisposable
     static Shaped Shape(string text, float size, SKTypeface face)
     {
         var runs = BidiText.Runs(text);
-        // رمز الوصل في آخر قطعة لاتينية وبعده عربي يتبع العربي: "نقدي ×3 + مقسّم"
-        for (var i = 0; i + 1 < runs.Count; i++)
-        {
-            if (runs[i].Rtl || !runs[i + 1].Rtl) continue;
-            var t = runs[i].Text;
-            var keep = t.Length;
-            while (keep > 0 && (char.IsWhiteSpace(t[keep - 1]) || "-+×/:,".Contains(t[keep - 1]))) keep--;
-            if (keep == 0 || keep == t.Length) continue;
-            runs[i] = runs[i] with { Text = t[..keep] };
-            runs[i + 1] = runs[i + 1] with { Text = t[keep..] + runs[i + 1].Text };
-        }
         if (!BidiText.IsLtrOnly(text)) runs.Reverse();
         var parts = new List<Part>();
         float x = 0;
