@@ -1,7 +1,0 @@
-namespace Evvano.Pos.Tests;
-
-public class SmokeTests
-{
-    [Fact]
-    public void Builds() => Assert.True(true);
-}
