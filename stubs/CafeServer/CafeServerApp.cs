@@ -57,7 +57,7 @@ public static class CafeServerApp
             var code = body.Code?.Trim();
             if (string.IsNullOrEmpty(code) || c.Devices.FirstOrDefault(x => x.PairCode == code) is not { } d)
                 return Err(400, "رمز الربط غير صحيح");
-            d.Token = NewToken();
+            d.Token = CafeState.TokenOf(c, d);
             d.Version = body.Version;
             return Results.Ok(new PairResult(d.Token, c.InfoOf(d)));
         });
@@ -212,7 +212,7 @@ public static class CafeServerApp
             var c = Of(h);
             return Results.Ok(new
             {
-                devices = c.Devices.Select(d => new { d.Id, d.Name, d.Prefix, d.LastInvoice, paired = d.Token is not null, d.Version }),
+                devices = c.Devices.Select(d => new { d.Id, d.Name, d.Prefix, d.LastInvoice, paired = d.Version is not null, d.Version }),
                 staff = c.Staff.Select(s => new
                 {
                     s.Id, s.Name, s.RoleKey, s.PinStamp,

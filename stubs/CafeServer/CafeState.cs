@@ -140,12 +140,17 @@ public class CafeState
         Cafes = JsonSerializer.Deserialize<SeedFile>(File.ReadAllText(seedPath), SeedJson)!.Cafes;
         foreach (var c in Cafes)
         {
+            foreach (var d in c.Devices) d.Token = TokenOf(c, d);
             foreach (var o in c.Orders) PlaceOrder(c, o);
             foreach (var b in c.Bookings) PlaceBooking(c, b);
         }
     }
 
     public Cafe? Cafe(string slug) => Cafes.FirstOrDefault(c => c.Slug == slug);
+
+    /// <summary>A device's token follows from its pair code, so a restarted server still knows the paired registers.</summary>
+    public static string TokenOf(Cafe c, Device d) =>
+        Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes($"{c.Slug}:{d.Id}:{d.PairCode}"))).ToLowerInvariant();
 
     static DateTime Local(DateTime utc) => utc + Ksa;
     static DateOnly Today => DateOnly.FromDateTime(DateTime.UtcNow + Ksa);
