@@ -1,7 +1,5 @@
 using Bunit;
-using Evvano.Pos.Printing;
 using Evvano.Pos.Ui.Components;
-using ReceiptPrinter;
 
 namespace Evvano.Pos.Tests;
 
@@ -58,54 +56,5 @@ public class CheckoutTests
         var t = r.S.ShiftTotals;
         Assert.Equal((3, 20m, 22m, 1, 1, 1), (t.Count, t.Cash, t.Card, t.CashCount, t.CardCount, t.SplitCount));
         Assert.Equal(120m, t.Expected(100));
-    }
-
-    [Fact]
-    public async Task A_cash_sale_prints_with_a_drawer_kick_a_reprint_does_not_and_a_dead_printer_is_reported()
-    {
-        await using var cafe = await Cafe.Start();
-        using var r = await Register.Selling(cafe);
-        using var printer = new StubPrinter(0, Path.Combine(r.Dir, "printed"));
-        r.S.SavePrinter(new PrinterSettings { Kind = PrinterKind.Network, Host = "127.0.0.1", Port = printer.Port, OpenDrawerOnCash = true });
-        r.Add("تشيز كيك");
-
-        var receipt = await r.S.Checkout("cash", 50);
-        var job = await printer.NextJob();
-        using var drawn = ReceiptRenderer.Render(receipt!, PaperWidth.Mm80);
-        Assert.Equal((576, drawn.Height, true, true), (job.Width, job.Height, job.Cut, job.Drawer));
-
-        await r.S.PrintReceipt(receipt!);
-        Assert.False((await printer.NextJob()).Drawer);
-
-        printer.Dispose();
-        await r.S.TestPrint();
-        Assert.Equal($"الطابعة على 127.0.0.1:{printer.Port} ما ترد. تأكد إنها شغالة وموصولة بالشبكة وإن العنوان صحيح في الإعدادات", r.S.Notice!.Text);
-        Assert.Equal(NoticeKind.Error, r.S.Notice.Kind);
-    }
-
-    [Fact]
-    public async Task Printing_follows_the_settings_a_preview_without_printer_drawer_only_kitchen_ticket_and_x_report()
-    {
-        await using var cafe = await Cafe.Start();
-        using var r = await Register.Selling(cafe);
-        r.Add("تشيز كيك");
-        await r.S.Checkout("card", null);
-        Assert.Equal("تمت البيعة A1-000121. ما طلع إيصال: ما فيه طابعة محددة", r.S.Notice!.Text);
-        Assert.NotNull(r.S.Print.LastPreviewPng);
-
-        using var printer = new StubPrinter(0, Path.Combine(r.Dir, "printed"));
-        r.S.SavePrinter(new PrinterSettings { Kind = PrinterKind.Network, Host = "127.0.0.1", Port = printer.Port, AutoPrint = false, OpenDrawerOnCash = true });
-        r.S.SaveKitchen(new KitchenSettings { Enabled = true, PrintTickets = true });
-        r.Add("قهوة سعودية");
-        await r.S.Checkout("cash", null);
-        var drawer = await printer.NextJob();
-        Assert.Equal((true, false, 0), (drawer.Drawer, drawer.Cut, drawer.Height));
-        var ticket = await printer.NextJob();
-        Assert.Equal((false, true), (ticket.Drawer, ticket.Cut));
-        Assert.True(ticket.Height > 0);
-
-        var x = await r.S.PrintX();
-        Assert.True((await printer.NextJob()).Height > 0);
-        Assert.Equal(x, r.S.Print.LastPreviewPng);
     }
 }

@@ -63,6 +63,10 @@ public class RulesTests
         Assert.Equal(20m, c.Total);
         c.SetQty(c.Lines[0], 0);
         Assert.Equal((0m, false), (c.OrderDiscount, c.RewardStale));
+
+        Assert.Null(c.Add(Latte, [3, 4], 2));
+        Assert.Null(c.Add(Latte, [4, 3], 98));         // the same choice in another order: one line, up to 99
+        Assert.Equal((1, 99), (c.Lines.Count, c.Lines[0].Qty));
     }
 
     [Fact]
@@ -172,7 +176,7 @@ public class RulesTests
     }
 
     [Fact]
-    public async Task Pin_lockout_on_the_cached_pin_counts_logins_and_approvals_together()
+    public async Task Pin_lockout_counts_logins_and_approvals_together()
     {
         await using var cafe = await Cafe.Start();
         using var r = await Register.Paired(cafe);
@@ -189,6 +193,9 @@ public class RulesTests
         Assert.Equal("محاولات كثيرة. حاول بعد 5 دقيقة", (await r.S.Approve(2, "2222")).Error);
         Assert.Equal("فهد ما عنده صلاحية الموافقة", (await r.S.Approve(3, "3333")).Error);
         Assert.Null(await r.S.Login(1, "1111"));
+        r.S.Lock();
+        for (var i = 0; i < 4; i++) Assert.Equal("الرمز غير صحيح", await r.S.Login(3, "0000"));   // refused by the server: counted too
+        Assert.Equal("محاولات كثيرة. حاول بعد 5 دقائق", await r.S.Login(3, "0000"));
     }
 
     [Fact]

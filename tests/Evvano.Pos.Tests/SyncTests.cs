@@ -26,7 +26,6 @@ public class SyncTests
     {
         await using var cafe = await Cafe.Start();
         using var r = await Register.Selling(cafe);
-        var token = r.Store.Get("device-token")!;
         await cafe.DisposeAsync();
 
         r.Add("تشيز كيك");
@@ -40,7 +39,6 @@ public class SyncTests
         await r.S.CloseShift(120, null);
 
         await using var back = await Cafe.Start(cafe.Port);
-        back.Demo.Devices[0].Token = token;
         r.S.Kick();
         await Wait.Until(() => r.S.PendingCount == 0);
         Assert.Equal(["A1-000121", "A1-000122"], back.Demo.Sales.Select(s => s.Code));

@@ -304,7 +304,7 @@ public class PosSession : IDisposable
             ForgetDevice();
             err = ex.Message;
         }
-        catch (PosApiException ex) { err = ex.Message; }
+        catch (PosApiException ex) { err = ex.Message == "الرمز غير صحيح" ? Failed(userId) : ex.Message; }
         finally { Busy = false; Notify(); }
         return err;
     }
@@ -424,13 +424,15 @@ public class PosSession : IDisposable
         CountQueue();
         Kick();
 
+        var said = _noticeId; // a printer that failed has spoken: its message stays in the sale's
         if (Printer.AutoPrint || ((method == "cash" || method == "split") && Printer.OpenDrawerOnCash))
             await PrintReceipt(receipt, reprint: false, paperToo: Printer.AutoPrint);
         if (ticket is not null && Kitchen!.PrintTickets) await PrintTicket(ticket);
 
         var noPrinter = Printer.AutoPrint && !Print.Configured;
-        Say((receipt.Change is > 0 ? $"تمت البيعة {receipt.Code}. الباقي {Money(receipt.Change!.Value)}" : $"تمت البيعة {receipt.Code}") + (noPrinter ? NoPrinterSuffix : ""),
-            noPrinter ? NoticeKind.Warn : NoticeKind.Ok);
+        var printer = _noticeId != said ? ". " + Notice?.Text : noPrinter ? NoPrinterSuffix : "";
+        Say((receipt.Change is > 0 ? $"تمت البيعة {receipt.Code}. الباقي {Money(receipt.Change!.Value)}" : $"تمت البيعة {receipt.Code}") + printer,
+            printer.Length > 0 ? NoticeKind.Warn : NoticeKind.Ok);
         return receipt;
     }
 
@@ -906,14 +908,16 @@ public class PosSession : IDisposable
         LastCheckoutAt = DateTime.UtcNow;
         CountQueue();
         Kick();
+        var said = _noticeId;
         if (Printer.AutoPrint || ((method == "cash" || method == "split") && Printer.OpenDrawerOnCash))
             await PrintReceipt(sale.Receipt, reprint: false, paperToo: Printer.AutoPrint);
 
         var noPrinter = Printer.AutoPrint && !Print.Configured;
+        var printer = _noticeId != said ? ". " + Notice?.Text : noPrinter ? NoPrinterSuffix : "";
         Say((sale.Receipt.Change is > 0
                 ? $"تم تسليم الطلب {o.Code} بفاتورة {sale.InvoiceNo}. الباقي {Money(sale.Receipt.Change!.Value)}"
-                : $"تم تسليم الطلب {o.Code} بفاتورة {sale.InvoiceNo}") + (noPrinter ? NoPrinterSuffix : ""),
-            noPrinter ? NoticeKind.Warn : NoticeKind.Ok);
+                : $"تم تسليم الطلب {o.Code} بفاتورة {sale.InvoiceNo}") + printer,
+            printer.Length > 0 ? NoticeKind.Warn : NoticeKind.Ok);
         return sale.Receipt;
     }
 
