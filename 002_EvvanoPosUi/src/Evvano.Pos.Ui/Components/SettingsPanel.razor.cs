@@ -28,23 +28,20 @@ public partial class SettingsPanel
     protected override void OnInitialized()
     {
         base.OnInitialized();
-        var p = S.Printer;
-        _printer = new PrinterSettings
-        {
-            Kind = p.Kind, Name = p.Name, Host = p.Host, Port = p.Port, Paper = p.Paper,
-            AutoPrint = p.AutoPrint, OpenDrawerOnCash = p.OpenDrawerOnCash,
-        };
+        _printer = Copy(S.Printer);
         _kitchen = new KitchenSettings { Enabled = S.Kitchen?.Enabled ?? false, PrintTickets = S.Kitchen?.PrintTickets ?? false };
     }
 
     private string CamerasState => !S.Cameras.Available ? "مكوّن الكاميرات (go2rtc) غير موجود في البرنامج"
         : S.Cameras.LastError ?? (S.Cameras.Running ? "الكاميرات شغالة" : "تشتغل الكاميرات أول ما تضيف وحدة");
 
-    private void SavePrinter() => S.SavePrinter(new PrinterSettings
+    private void SavePrinter() => S.SavePrinter(Copy(_printer));
+
+    private static PrinterSettings Copy(PrinterSettings p) => new()
     {
-        Kind = _printer.Kind, Name = _printer.Name, Host = _printer.Host?.Trim(), Port = _printer.Port, Paper = _printer.Paper,
-        AutoPrint = _printer.AutoPrint, OpenDrawerOnCash = _printer.OpenDrawerOnCash,
-    });
+        Kind = p.Kind, Name = p.Name, Host = p.Host?.Trim(), Port = p.Port, Paper = p.Paper,
+        AutoPrint = p.AutoPrint, OpenDrawerOnCash = p.OpenDrawerOnCash,
+    };
 
     private void SaveKitchen() =>
         S.SaveKitchen(new KitchenSettings { Enabled = _kitchen.Enabled, PrintTickets = _kitchen.PrintTickets });
