@@ -59,6 +59,6 @@ public class SalesTests
         Assert.Equal((10m, 12m, 1, 100m), (t.CashRefunds, t.CardRefunds, t.RefundCount, t.Expected(100)));
         Assert.Null(await r.S.VoidSale(sale, "مرة ثانية", r.S.Supervisors.First(s => s.Name == "نورة")));
         Assert.Equal("الفاتورة A1-000121 مرتجعة من قبل", r.S.Notice!.Text);
-        await Wait.Until(() => cafe.Demo.Voids.Count == 1);
+        await Wait.Until(() => cafe.Demo.Voids.Count == 1, 25); // a return made while its sale goes up waits one sync round
     }
 }
