@@ -18,5 +18,16 @@ public class PairingTests
         Assert.Equal("الكاشير 1", r.S.Device!.Name);
         Assert.Equal(3, r.S.Staff.Count);
         Assert.NotEmpty(r.S.Catalog!.Categories);
+
+        // Unpaired on the panel with a return still unsent: pairing to another cafe waits for it.
+        Assert.Null(await r.S.Login(1, "1111"));
+        r.S.OpenShift(100);
+        r.Add("قهوة سعودية");
+        await r.S.Checkout("card", null);
+        await Wait.Until(() => r.S.PendingCount == 0);
+        await cafe.Panel("devices/1/revoke");
+        await r.S.VoidSale(r.S.TodaySales().Single(), "طلب خطأ", null);
+        await Wait.Until(() => r.S.Stage == PosStage.Pair);
+        Assert.Equal("فيه مبيعات ما ارتفعت لكافيه ثاني على هذا الجهاز. اربطه بنفس الكافيه أول", await r.S.Pair("closed", "111222"));
     }
 }

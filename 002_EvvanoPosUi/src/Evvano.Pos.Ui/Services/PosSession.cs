@@ -192,9 +192,9 @@ public class PosSession : IDisposable
         code = new string((code ?? "").Where(char.IsDigit).ToArray());
         if (code.Length != 6) return "رمز الربط 6 أرقام";
 
-        // Switching cafes with unsent sales would merge two cafes' receipt
+        // Switching cafes with unsent sales or returns would merge two cafes' receipt
         // numbers. Refuse until those are sent to their own cafe.
-        if (_store.PendingCount > 0 && slug != _config.Slug)
+        if ((_store.PendingCount > 0 || _store.PendingVoidCount > 0) && slug != _config.Slug)
         {
             return "فيه مبيعات ما ارتفعت لكافيه ثاني على هذا الجهاز. اربطه بنفس الكافيه أول";
         }
