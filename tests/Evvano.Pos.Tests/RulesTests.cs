@@ -67,6 +67,9 @@ public class RulesTests
         Assert.Null(c.Add(Latte, [3, 4], 2));
         Assert.Null(c.Add(Latte, [4, 3], 98));         // the same choice in another order: one line, up to 99
         Assert.Equal((1, 99), (c.Lines.Count, c.Lines[0].Qty));
+        Assert.Null(c.SetReward(2, false, 10, null));
+        c.SetMember(new LoyaltyCustomer(true, true, "منى", "0559876543"));   // another member: the reward was the first one's
+        Assert.Equal((false, 2475m), (c.HasReward, c.Total));
     }
 
     [Fact]

@@ -71,6 +71,7 @@ public class Cart
 
     public void SetMember(Api.LoyaltyCustomer? m)
     {
+        if (m is not null && m.Phone != Member?.Phone) ClearReward(); // عميل ثاني: مكافأة الأول ما تنتقل له
         Member = m;
         if (m?.Phone != null) CustomerPhone = m.Phone;
         if (m?.Name != null && string.IsNullOrWhiteSpace(CustomerName)) CustomerName = m.Name;
