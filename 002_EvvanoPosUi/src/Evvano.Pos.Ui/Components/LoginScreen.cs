@@ -129,7 +129,7 @@ public class LoginScreen : PosComponent
             builder.AddComponentParameter(55, "OnSubmit", EventCallback.Factory.Create(this, Submit));
             builder.AddComponentParameter(56, "Disabled", S.Busy);
             builder.AddComponentParameter(57, "Value", _pin);
-            builder.AddComponentParameter(58, "ValueChanged", EventCallback.Factory.Create<string>(this, new Action<string>(v => _pin = v)));
+            builder.AddComponentParameter(58, "ValueChanged", EventCallback.Factory.Create<string>(this, v => _pin = v));
             builder.CloseComponent();
             if (_error != null)
             {

@@ -69,7 +69,7 @@ public class LoyaltyDialog : PosComponent
             builder.AddAttribute(22, "placeholder", "05xxxxxxxx");
             builder.AddAttribute(23, "onkeydown", EventCallback.Factory.Create<KeyboardEventArgs>(this, Enter));
             builder.AddAttribute(24, "value", BindConverter.FormatValue(_phone));
-            builder.AddAttribute(25, "oninput", EventCallback.Factory.CreateBinder(this, new Action<string>(v => _phone = v), _phone));
+            builder.AddAttribute(25, "oninput", EventCallback.Factory.CreateBinder(this, v => _phone = v, _phone));
             builder.SetUpdatesAttributeName("value");
             builder.CloseElement();
             builder.CloseElement();
@@ -80,7 +80,7 @@ public class LoyaltyDialog : PosComponent
             builder.OpenElement(30, "input");
             builder.AddAttribute(31, "class", "input");
             builder.AddAttribute(32, "value", BindConverter.FormatValue(_name));
-            builder.AddAttribute(33, "onchange", EventCallback.Factory.CreateBinder(this, new Action<string>(v => _name = v), _name));
+            builder.AddAttribute(33, "onchange", EventCallback.Factory.CreateBinder(this, v => _name = v, _name));
             builder.SetUpdatesAttributeName("value");
             builder.CloseElement();
             builder.CloseElement();
@@ -101,7 +101,7 @@ public class LoyaltyDialog : PosComponent
             builder.OpenComponent<NumPad>(41);
             builder.AddComponentParameter(42, "Max", 12);
             builder.AddComponentParameter(43, "Value", _phone);
-            builder.AddComponentParameter(44, "ValueChanged", EventCallback.Factory.Create<string>(this, new Action<string>(v => _phone = v)));
+            builder.AddComponentParameter(44, "ValueChanged", EventCallback.Factory.Create<string>(this, v => _phone = v));
             builder.CloseComponent();
             builder.CloseElement();
             builder.CloseElement();

@@ -55,8 +55,7 @@ public partial class PayDialog
         }
         else
         {
-            var receipt = await S.Checkout(Method, received, cashPart);
-            done = receipt != null;
+            done = await S.Checkout(Method, received, cashPart) != null;
         }
         if (done)
             await OnClose.InvokeAsync();

@@ -21,8 +21,7 @@ public class Toast : PosComponent
         _shown = n.Id;
         _cts?.Cancel();
         _cts = new CancellationTokenSource();
-        var token = _cts.Token;
-        _ = Task.Delay(n.Kind == NoticeKind.Ok ? 3500 : 7000, token).ContinueWith(t =>
+        _ = Task.Delay(n.Kind == NoticeKind.Ok ? 3500 : 7000, _cts.Token).ContinueWith(t =>
         {
             if (!t.IsCanceled) S.ClearNotice(n.Id);
         }, TaskScheduler.Default);
