@@ -38,7 +38,7 @@ public class DiscountDialog : PosComponent
     protected override void OnInitialized()
     {
         base.OnInitialized();
-        if (Line?.DiscountPct is { } op) { _pct = true; _value = P(op); }
+        if (Line?.DiscountPct is { } pct) { _pct = true; _value = P(pct); }
         else if (Line?.DiscountAmount is { } a) { _pct = false; _value = P(a); }
         else if (Line is null && C.OrderDiscount > 0) { _pct = false; _value = P(C.OrderDiscount); _note = C.OrderDiscountNote; }
     }

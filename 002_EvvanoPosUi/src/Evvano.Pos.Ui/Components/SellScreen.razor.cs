@@ -14,7 +14,7 @@ public class SellScreen : PosComponent
 {
     string _q = "";
     int? _cat;
-    Product? _options;
+    Product? _optionsFor;
     string? _pay;
 
     enum Panel { None, Sales, Settings, Shift, Orders }
@@ -47,7 +47,7 @@ public class SellScreen : PosComponent
 
     void Tap(Product p)
     {
-        if (Cart.NeedsChoice(p)) { _options = p; return; }
+        if (Cart.NeedsChoice(p)) { _optionsFor = p; return; }
         var issue = S.Cart.Add(p, Cart.Defaults(p));
         if (issue != null) S.Say(issue, NoticeKind.Warn);
     }
@@ -107,7 +107,7 @@ public class SellScreen : PosComponent
         builder.AddAttribute(33, "class", "top-actions");
         builder.OpenElement(34, "button");
         builder.AddAttribute(35, "class", "net-chip " + (S.Online ? "on" : "off"));
-        builder.AddAttribute(36, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, new Func<Task>(S.SyncNow)));
+        builder.AddAttribute(36, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, S.SyncNow));
         builder.AddAttribute(37, "title", S.Online ? "متصل بالسيرفر" : "غير متصل: البيع شغال والمبيعات ترتفع لاحقًا");
         builder.AddMarkupContent(38, "<span class=\"net-dot\"></span>\r\n                ");
         builder.OpenElement(39, "span");
@@ -183,7 +183,7 @@ public class SellScreen : PosComponent
         builder.OpenElement(82, "button");
         builder.AddAttribute(83, "class", "btn ghost");
         builder.AddAttribute(84, "title", "قفل");
-        builder.AddAttribute(85, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, new Action(S.Lock)));
+        builder.AddAttribute(85, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, S.Lock));
         builder.AddMarkupContent(86, "🔒 قفل");
         builder.CloseElement();
         builder.CloseElement();
@@ -274,7 +274,7 @@ public class SellScreen : PosComponent
         {
             builder.OpenElement(135, "button");
             builder.AddAttribute(136, "class", "btn ghost sm");
-            builder.AddAttribute(137, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, new Action(S.Cart.Clear)));
+            builder.AddAttribute(137, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, S.Cart.Clear));
             builder.AddMarkupContent(138, "تفريغ");
             builder.CloseElement();
         }
@@ -514,11 +514,11 @@ public class SellScreen : PosComponent
         builder.CloseElement();
 
         // النوافذ واللوحات
-        if (_options != null)
+        if (_optionsFor != null)
         {
             builder.OpenComponent<OptionsDialog>(278);
-            builder.AddComponentParameter(279, "Product", _options);
-            builder.AddComponentParameter(280, "OnClose", EventCallback.Factory.Create(this, () => _options = null));
+            builder.AddComponentParameter(279, "Product", _optionsFor);
+            builder.AddComponentParameter(280, "OnClose", EventCallback.Factory.Create(this, () => _optionsFor = null));
             builder.CloseComponent();
         }
         if (_discountLine != null)
