@@ -609,7 +609,7 @@ public class PosSession : IDisposable
         if (Device is null || User is null) return null;
         if (Shift is null) { Say("افتح الوردية أول عشان ينحسب المرتجع عليها", NoticeKind.Warn); return null; }
         reason = (reason ?? "").Trim();
-        if (reason.Length < 3) { Say("اكتب سبب الإرجاع", NoticeKind.Warn); return null; }
+        if (reason.Length < MinReason) { Say("اكتب سبب الإرجاع", NoticeKind.Warn); return null; }
         if (reason.Length > 200) reason = reason[..200];
         if (!UserCanVoid && approver?.CanVoid != true) { Say("المرتجع يحتاج موافقة مشرف", NoticeKind.Warn); return null; }
         if (_store.Void(sale.ClientRef) is not null) { Say($"الفاتورة {sale.InvoiceNo} مرتجعة من قبل", NoticeKind.Warn); return null; }
@@ -684,12 +684,12 @@ public class PosSession : IDisposable
             {
                 var res = await Api.Sync(new SyncIn(
                     sales.Select(s => s.Payload).ToList(),
-                    shifts.Select(s => s.Item1.ToSync()).ToList(),
+                    shifts.Select(s => s.S.ToSync()).ToList(),
                     voids.Count > 0 ? voids.Select(v => v.Payload).ToList() : null));
                 foreach (var r in res.Shifts)
                 {
-                    var hit = shifts.FirstOrDefault(s => s.Item1.Ref == r.ClientRef);
-                    if (r.Error is null && hit.Item1 is not null) _store.MarkShiftSynced(hit.Item1.Ref, hit.Item2);
+                    var hit = shifts.FirstOrDefault(s => s.S.Ref == r.ClientRef);
+                    if (r.Error is null && hit.S is not null) _store.MarkShiftSynced(hit.S.Ref, hit.Version);
                 }
                 foreach (var r in res.Sales)
                 {
