@@ -90,7 +90,7 @@ public class Cart
         if (amount <= 0) return "المكافأة ما لها قيمة على هذا الطلب";
         RewardId = rewardId;
         RewardRedeem = rewardId is null && redeem;
-        RewardAmount = Math.Round(Math.Min(amount, 100_000m), 2);
+        RewardAmount = Math.Round(Math.Min(amount, MaxDiscountAmount), 2);
         RewardNote = Clean(note) ?? "مكافأة الولاء";
         RewardStale = false;
         Changed?.Invoke();

@@ -144,7 +144,7 @@ public class OptionsDialog : PosComponent
 
         b.OpenElement(42, "button");
         b.AddAttribute(43, "class", "qbtn");
-        b.AddAttribute(44, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => _qty = Math.Min(99, _qty + 1)));
+        b.AddAttribute(44, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => _qty = Math.Min(Cart.MaxQty, _qty + 1)));
         b.AddContent(45, "+");
         b.CloseElement();
         b.AddMarkupContent(46, "\n");
