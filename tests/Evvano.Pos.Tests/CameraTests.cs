@@ -87,6 +87,10 @@ public class CameraTests
         Assert.True(demo.Clips[0] is { Error: "الكاميرا غير متصلة بالشبكة", VideoSize: 0, SnapSize: 0 });
         Assert.True(demo.Clips[1] is { Error: null, FromRecording: true, VideoType: "video/mp4", VideoSize: > 0 });
 
+        // The agent's round may be going through the list while a camera is removed: each change makes a new list.
+        foreach (var c in r.S.Cameras.Cameras) r.S.Cameras.Remove(c.Key);
+        Assert.Empty(r.S.Cameras.Cameras);
+
         using var bare = new Register(cafe.Template);
         var ex = await Assert.ThrowsAsync<CameraException>(bare.S.Cameras.Discover);
         Assert.Equal("مكوّن الكاميرات (go2rtc) غير موجود في البرنامج", ex.Message);

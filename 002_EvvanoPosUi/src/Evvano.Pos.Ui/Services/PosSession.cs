@@ -779,7 +779,7 @@ public class PosSession : IDisposable
     public LiveFeed? Live { get; private set; }
     public event Action? Alert;
     /// <summary>Orders still on the panel that were not picked up at this register.</summary>
-    public IEnumerable<LiveOrder> OpenOrders => (Live?.Orders ?? new()).Where(o => !_pickedLocal.Contains(o.Id));
+    public IEnumerable<LiveOrder> OpenOrders => (Live?.Orders ?? new()).Where(o => { lock (_pickedLocal) return !_pickedLocal.Contains(o.Id); });
     public IEnumerable<LiveBooking> Bookings => Live?.Bookings ?? new();
     public int NewOrders => OpenOrders.Count(o => o.Status == "new");
     public int PendingBookings => Bookings.Count(b => b.Status == "pending");
@@ -823,7 +823,7 @@ public class PosSession : IDisposable
             var rose = _seenOrders is not null && (orders.Except(_seenOrders).Any() || bookings.Except(_seenBookings!).Any());
             _seenOrders = orders;
             _seenBookings = bookings;
-            _pickedLocal.IntersectWith(feed.Orders.Select(o => o.Id));
+            lock (_pickedLocal) _pickedLocal.IntersectWith(feed.Orders.Select(o => o.Id));
             var changed = Live?.Stamp != feed.Stamp;
             Live = feed;
             SyncKitchen(feed);
@@ -899,7 +899,7 @@ public class PosSession : IDisposable
         var seq = _store.NextInvoiceSeq(Device.LastInvoice);
         var sale = ReceiptBuilder.BuildPickup(o, Device, User.Id, User.Name, Shift.Ref, seq, method, cashGiven, DateTime.UtcNow, cashPart);
         _store.AddSale(sale);
-        _pickedLocal.Add(o.Id);
+        lock (_pickedLocal) _pickedLocal.Add(o.Id);
 
         var ticket = _store.TicketOfOrder(o.Id);
         if (ticket is not null && ticket.DoneAt is null) _store.SetTicketDone(ticket.Ref, DateTime.UtcNow);
@@ -982,7 +982,7 @@ public class PosSession : IDisposable
     {
         var byId = feed.Orders.ToDictionary(o => o.Id);
         // Accepted and not picked up here: put it on the board, once.
-        foreach (var o in feed.Orders.Where(o => o.Status == "accepted" && !_pickedLocal.Contains(o.Id)))
+        foreach (var o in feed.Orders.Where(o => { lock (_pickedLocal) return o.Status == "accepted" && !_pickedLocal.Contains(o.Id); }))
             _store.AddTicket(PreorderTicket(o));
         // Gone from the feed or no longer accepted: it no longer belongs on the board.
         foreach (var t in _store.OpenTickets().Where(t => t.OrderId is not null))

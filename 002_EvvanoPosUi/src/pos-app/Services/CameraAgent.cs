@@ -46,7 +46,7 @@ public sealed class CameraAgent : IDisposable
 
     public List<CameraConfig> Cameras { get; private set; }
     /// <summary>وصول الكاميرات حسب آخر فحص.</summary>
-    public Dictionary<string, bool> Reachable { get; } = new();
+    public ConcurrentDictionary<string, bool> Reachable { get; } = new();
     public bool Running => _proc is { HasExited: false };
     public bool Available => _opt.Go2RtcPath is not null && File.Exists(_opt.Go2RtcPath);
     public string? LastError { get; private set; }
@@ -96,15 +96,15 @@ public sealed class CameraAgent : IDisposable
         var n = 1;
         while (Cameras.Any(c => c.Key == $"cam{n}"))
             n++;
-        Cameras.Add(new CameraConfig { Key = $"cam{n}", Name = name, Url = url });
+        Cameras = [.. Cameras, new CameraConfig { Key = $"cam{n}", Name = name, Url = url }];
         Persist();
         return null;
     }
 
     public void Remove(string key)
     {
-        Cameras.RemoveAll(c => c.Key == key);
-        Reachable.Remove(key);
+        Cameras = Cameras.Where(c => c.Key != key).ToList();
+        Reachable.TryRemove(key, out _);
         Persist();
     }
 
@@ -410,8 +410,8 @@ public sealed class CameraAgent : IDisposable
         Stop();
         Directory.CreateDirectory(_dir);
         var cfg = Path.Combine(_dir, "go2rtc.yaml");
-        await File.WriteAllTextAsync(cfg, Go2RtcConfig.Yaml(_opt.ApiPort, Cameras));
         _configDirty = false;
+        await File.WriteAllTextAsync(cfg, Go2RtcConfig.Yaml(_opt.ApiPort, Cameras));
         var psi = new ProcessStartInfo(_opt.Go2RtcPath!, "-c \"" + cfg + "\"")
         {
             UseShellExecute = false,
